@@ -642,7 +642,7 @@ namespace TorteBex.Data
                     {
                         if (e.ActiveFlag == false)
                         {
-                            Instance.ActiveAttributeRequests.Remove(e.Command);
+                            Instance.ActiveAttributeRequests.Remove(e.OriginalCommand);
                         }
                     }
                 }
@@ -665,7 +665,8 @@ namespace TorteBex.Data
         /// <summary>
         /// Builds the text for the monitoring server. Each finished test becomes base64(original
         /// command), US, testId, US, response XML, RS. Each attribute result then follows as key
-        /// part, US, key part, US, value, RS. Returns "ERROR" if anything throws.
+        /// part, US, key part, US, value, RS. What the text carries is removed, so no result is sent
+        /// twice. Returns "ERROR" if anything throws.
         /// </summary>
         public static string SerializeResults()
         {
@@ -720,6 +721,16 @@ namespace TorteBex.Data
                         }
 
                     }
+
+                    // A result that this answer carries is not carried again. That also lets
+                    // HandleEmailStepTimeout start the test's next run.
+                    foreach (string k in new List<string>(Instance.CurrentTestResults.Keys))
+                    {
+                        if (Instance.CurrentTestResults[k].completedTime != null && Instance.CurrentTestResults[k].completedTime.Length > 0)
+                        {
+                            Instance.CurrentTestResults.Remove(k);
+                        }
+                    }
                 }
 
                 lock (Instance.CurrentAttributeResults)
@@ -740,6 +751,7 @@ namespace TorteBex.Data
                         resultstr += Instance.CurrentAttributeResults[k]
                                               + RECORD_SEPARATOR;
                     }
+                    Instance.CurrentAttributeResults.Clear();
                 }
             }
             catch (Exception e)

@@ -11,6 +11,7 @@ using TorteBex.OutlookTool;
 using TorteBex.Data;
 using TorteBex.SocketServer;
 using TorteBex.Text;
+using TorteBex.ServerCommands;
 
 namespace TorteBex.EmailDelegate
 {
@@ -305,7 +306,11 @@ namespace TorteBex.EmailDelegate
             log.WriteLine("Initialize");
 
             log.WriteLine("Main: Port=" + Host.port + " Host=" + Host.ipAddress + " Debug=" + DebugFlag.ToString());
-            server.StartListening();
+            // The listener accepts clients on a background thread, so the message loop that Main
+            // runs next is what keeps the process alive.
+            Thread listenerThread = new Thread(new ThreadStart(SocketListener));
+            listenerThread.IsBackground = true;
+            listenerThread.Start();
         }
 
         private void SocketListener()
@@ -487,7 +492,7 @@ namespace TorteBex.EmailDelegate
         public void EmailMessageCount(string inKey)
         {
             int sleepDuration = this.AttributeTimeout;
-            // The timer period, in seconds, unless the request's Delay is 1 or less.
+            // The timer period, in seconds; AttributeTimeout when the request's Delay is 1 or less.
             int timeout = 30;
             double currTime = Encoding.ConvertToUnixTimestamp(DateTime.UtcNow);
 
@@ -496,7 +501,7 @@ namespace TorteBex.EmailDelegate
                 if (Results.Instance.ActiveAttributeRequests[inKey].State == TorteBex.Data.EmailAttributeRequest.STATE.NEW)
                 {
                     //this is a new request, create the delay timer
-                    if (Results.Instance.ActiveAttributeRequests[inKey].Delay <= 1) timeout = sleepDuration; //handle "non-value" delay
+                    if (Results.Instance.ActiveAttributeRequests[inKey].Delay <= 1) timeout = sleepDuration / 1000; //handle "non-value" delay
 
                     // LastRunTime is set here so the retry branch below and the tick handler
                     // measure elapsed time from timer creation.
@@ -683,7 +688,7 @@ namespace TorteBex.EmailDelegate
                 if (Results.Instance.ActiveAttributeRequests[inKey].State == TorteBex.Data.EmailAttributeRequest.STATE.NEW)
                 {
                     //this is a new request, create the delay timer
-                    if (Results.Instance.ActiveAttributeRequests[inKey].Delay <= 1) timeout = sleepDuration; //handle "non-value" delay
+                    if (Results.Instance.ActiveAttributeRequests[inKey].Delay <= 1) timeout = sleepDuration / 1000; //handle "non-value" delay
 
                     Results.Instance.ActiveAttributeRequests[inKey].LastRunTime = Encoding.ConvertToUnixTimestamp(DateTime.UtcNow);
 

@@ -388,11 +388,10 @@ namespace TorteBex.Logging
                             // into it.
                             CurrentLogSize = inMessage.Length + 28;
                             log.Close();
-                            // This name carries no directory, so the new file resolves against the
-                            // process working directory, not the directory chosen at
-                            // initialization. FileCount keeps names distinct when two roll-overs
-                            // fall in the same second.
-                            this.logPath = DateTime.Now.ToString("yyyy-MM-dd_hh.mm.ss ") + "EmailDelegateTrace" + (FileCount++).ToString() + ".log";
+                            // The new file goes into the directory chosen at initialization.
+                            // FileCount keeps names distinct when two roll-overs fall in the same
+                            // second.
+                            this.logPath = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(this.logPath)), DateTime.Now.ToString("yyyy-MM-dd_hh.mm.ss ") + "EmailDelegateTrace" + (FileCount++).ToString() + ".log");
                             PreviousFiles.Add(LogPath);        
                             
                             // Only three file names are kept. The entry at index 0 is deleted

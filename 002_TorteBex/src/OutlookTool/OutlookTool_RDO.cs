@@ -11,7 +11,6 @@ using TorteBex.Data;
 using TorteBex.OutlookTool;
 using TorteBex.ServerCommands;
 using TorteBex.SocketServer;
-using TorteBex.Configuration;
 using TorteBex.Text;
 using TorteBex.Logging;
 
@@ -105,6 +104,28 @@ namespace TorteBex.OutlookTool
 		#endregion //RDO_Constructors
 
 		#region RDO_Implementation
+
+		/// <summary>
+		/// Opens the Redemption session on first use and registers the new-mail event once, so
+		/// that each message that arrives starts an analysis of the inbox.
+		/// </summary>
+		/// <returns>Whether the session is logged on.</returns>
+		private bool OpenMailClient_ExistingOrStart()
+		{
+			if (rdoSession == null)
+			{
+				rdoSession = new Redemption.RDOSession();
+				rdoSession.Logon();
+			}
+
+			if (!EventHandlerCreated)
+			{
+				rdoSession.OnNewMail += new Redemption.RDOSessionEvents_OnNewMailEventHandler(session_OnNewMail);
+				EventHandlerCreated = true;
+			}
+
+			return rdoSession.LoggedOn;
+		}
 
 	    public void PeriodicCheck_Elapsed(Object inCommand)
 	    {
@@ -594,7 +615,7 @@ namespace TorteBex.OutlookTool
 			string returnvalue = "-1";
 
 			System.Collections.ArrayList regexSplits = new System.Collections.ArrayList();
-			string[] results = RegExParser.Split("Received: from");
+			string[] results = RegExParser.Split(inHopHeader);
 
 			foreach (string item in results)
 			{
