@@ -120,8 +120,8 @@ namespace Redemption
                     reply.Recipients.Add(sender);
                     // One line for each server the message passed: the recipient's on the way
                     // out, this machine's on the way back.
-                    reply.TransportHeaders = "Received: from " + Environment.MachineName + " by " + server + "; " + DateTime.Now.ToString("r") + "\r\n"
-                                           + "Received: from " + server + " by " + Environment.MachineName + "; " + DateTime.Now.ToString("r") + "\r\n";
+                    reply.TransportHeaders = "Received: from " + Environment.MachineName + " by " + server + "; " + DateTime.UtcNow.ToString("r") + "\r\n"
+                                           + "Received: from " + server + " by " + Environment.MachineName + "; " + DateTime.UtcNow.ToString("r") + "\r\n";
                     reply.Save();
 
                     RDOSessionEvents_OnNewMailEventHandler handler = OnNewMail;

@@ -101,7 +101,12 @@ namespace TorteBex.Tests
 
         public void Dispose()
         {
-            ((Timer)typeof(DelegateController.DelegateController).GetField("IsAliveTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service)).Dispose();
+            // The watchdog would start EmailDelegate again: a service's process ends after OnStop.
+            using (ManualResetEvent stopped = new ManualResetEvent(false))
+            {
+                ((Timer)typeof(DelegateController.DelegateController).GetField("IsAliveTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service)).Dispose(stopped);
+                stopped.WaitOne();
+            }
             service.StopService();
             foreach (Process p in EmailDelegates())
             {
