@@ -102,9 +102,9 @@ namespace Redemption
         /// </summary>
         public void Send()
         {
-            Save();
             ReceivedTime = DateTime.Now;
             unread = false;
+            Save();
             MoveTo(session.DefaultFolderPath(rdoDefaultFolders.olFolderSentMail));
             session.Transmit(Subject, Body, Recipients.Addresses.ToArray());
         }
@@ -133,7 +133,6 @@ namespace Redemption
             File.Move(FilePath, target);
             folderPath = inFolderPath;
             FilePath = target;
-            Store();
         }
 
         /// <summary>
