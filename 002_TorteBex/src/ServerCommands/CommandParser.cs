@@ -6,8 +6,8 @@ namespace TorteBex.ServerCommands
     /// <summary>
     /// Splits a command such as email_roundtrip("probe@example.com","Probe",1) into an ArrayList of
     /// its name and then its arguments. The text splits as Results.BuildIncomingTestRequests splits
-    /// it, on the unit separator, ',', '(' and ')', with the quotes dropped; a REGEX[...] filter is
-    /// kept whole.
+    /// it, on the unit separator, ',', '(' and ')', every piece in its place with the quotes dropped,
+    /// so "" is an empty argument; a REGEX[...] filter is kept whole.
     /// </summary>
     public static class CommandParser
     {
@@ -48,8 +48,12 @@ namespace TorteBex.ServerCommands
                 // From "REGEX[" through the last ']', as BuildIncomingTestRequests takes it.
                 int regexEnd = inCommand.LastIndexOf("]");
                 AddItems(parsed, inCommand.Substring(0, regexStart));
+                // The cut leaves the filter's quotes behind, one piece before it and one after it.
+                DropQuoteFragment(parsed, parsed.Count - 1);
                 parsed.Add(inCommand.Substring(regexStart, regexEnd - regexStart + 1));
+                int afterFilter = parsed.Count;
                 AddItems(parsed, inCommand.Substring(regexEnd + 1));
+                DropQuoteFragment(parsed, afterFilter);
             }
             else
             {
@@ -63,11 +67,15 @@ namespace TorteBex.ServerCommands
         {
             foreach (string item in inText.Split(Separators))
             {
-                string value = item.Replace("\"", "").Trim();
-                if (value.Length > 0)
-                {
-                    inParsed.Add(value);
-                }
+                inParsed.Add(item.Replace("\"", "").Trim());
+            }
+        }
+
+        private static void DropQuoteFragment(ArrayList inParsed, int inIndex)
+        {
+            if (inParsed[inIndex].ToString().Length == 0)
+            {
+                inParsed.RemoveAt(inIndex);
             }
         }
     }
