@@ -136,8 +136,8 @@ namespace Redemption
         }
 
         /// <summary>
-        /// Writes a stored message anew; the file is swapped in whole, so a reader never sees half
-        /// of it.
+        /// Writes a stored message anew; the file is swapped in whole in one step, so a reader finds
+        /// the old or the new file, never half of one or none, and overlapping stores both succeed.
         /// </summary>
         private void Store()
         {
@@ -145,8 +145,14 @@ namespace Redemption
             {
                 string temp = Path.Combine(folderPath, "." + Guid.NewGuid().ToString("N") + ".tmp");
                 File.WriteAllText(temp, ToText(), new UTF8Encoding(false));
-                File.Delete(FilePath);
-                File.Move(temp, FilePath);
+                if (File.Exists(FilePath))
+                {
+                    File.Replace(temp, FilePath, null);
+                }
+                else
+                {
+                    File.Move(temp, FilePath);
+                }
             }
         }
 
