@@ -211,7 +211,10 @@ namespace TorteBex.Data
         {
             try
             {
-                Instance.CurrentAttributeResults.Add(inCommand + ":" + inCompletedTime, inResult);
+                lock (Instance.CurrentAttributeResults)
+                {
+                    Instance.CurrentAttributeResults.Add(inCommand + ":" + inCompletedTime, inResult);
+                }
             }
             catch (Exception e)
             {
@@ -231,7 +234,10 @@ namespace TorteBex.Data
         {
             try
             {
-                Instance.CurrentAttributeResults.Add(inCommand + ":" + inCompletedTime, inResult);
+                lock (Instance.CurrentAttributeResults)
+                {
+                    Instance.CurrentAttributeResults.Add(inCommand + ":" + inCompletedTime, inResult);
+                }
             }
             catch (Exception e)
             {

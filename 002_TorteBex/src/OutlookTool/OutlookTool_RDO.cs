@@ -112,19 +112,22 @@ namespace TorteBex.OutlookTool
 		/// <returns>Whether the session is logged on.</returns>
 		private bool OpenMailClient_ExistingOrStart()
 		{
-			if (rdoSession == null)
+			lock (this)
 			{
-				rdoSession = new Redemption.RDOSession();
-				rdoSession.Logon();
-			}
+				if (rdoSession == null)
+				{
+					rdoSession = new Redemption.RDOSession();
+					rdoSession.Logon();
+				}
 
-			if (!EventHandlerCreated)
-			{
-				rdoSession.OnNewMail += new Redemption.RDOSessionEvents_OnNewMailEventHandler(session_OnNewMail);
-				EventHandlerCreated = true;
-			}
+				if (!EventHandlerCreated)
+				{
+					rdoSession.OnNewMail += new Redemption.RDOSessionEvents_OnNewMailEventHandler(session_OnNewMail);
+					EventHandlerCreated = true;
+				}
 
-			return rdoSession.LoggedOn;
+				return rdoSession.LoggedOn;
+			}
 		}
 
 	    public void PeriodicCheck_Elapsed(Object inCommand)
