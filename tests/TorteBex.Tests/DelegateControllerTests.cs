@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -24,7 +23,7 @@ namespace TorteBex.Tests
 
         private Service service;
 
-        private static void WriteAgentConfiguration(int inPort)
+        private static void WriteAgentConfiguration(int inPort, string inEnabled = "true")
         {
             string command = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(command, "build", "EmailDelegate")))
@@ -33,7 +32,7 @@ namespace TorteBex.Tests
             }
             string[,] props = { { "EmailDelegateHostName", "127.0.0.1" }, { "EmailDelegateHostNamePrefix", "-HOST=" }, { "EmailDelegatePort", inPort.ToString() },
                                 { "EmailDelegatePortPrefix", "-PORT=" }, { "EmailDelegateCommand", Path.Combine(command, "build", "EmailDelegate") },
-                                { "EmailDelegateParameters", "" }, { "EmailDelegateEnabled", "true" } };
+                                { "EmailDelegateParameters", "" }, { "EmailDelegateEnabled", inEnabled } };
             string xml = "<tortebex_agentd_config><GeneralProperties>";
             for (int i = 0; i < props.GetLength(0); i++)
             {
@@ -62,9 +61,9 @@ namespace TorteBex.Tests
             return EmailDelegates().Single();
         }
 
-        private void Start(int inPort)
+        private void Start(int inPort, string inEnabled = "true")
         {
-            WriteAgentConfiguration(inPort);
+            WriteAgentConfiguration(inPort, inEnabled);
             service = new Service();
         }
 
@@ -73,6 +72,14 @@ namespace TorteBex.Tests
         {
             Start(18050);
             Assert.Contains("-PORT=18050", File.ReadAllText("/proc/" + Answering(18050).Id + "/cmdline").Replace('\0', ' '));
+        }
+
+        [Fact]
+        public void ADisabledEmailDelegateIsNotStarted()
+        {
+            Start(18054, "false");
+            Thread.Sleep(3000);
+            Assert.Empty(EmailDelegates());
         }
 
         [Fact]
@@ -101,12 +108,6 @@ namespace TorteBex.Tests
 
         public void Dispose()
         {
-            // The watchdog would start EmailDelegate again: a service's process ends after OnStop.
-            using (ManualResetEvent stopped = new ManualResetEvent(false))
-            {
-                ((Timer)typeof(DelegateController.DelegateController).GetField("IsAliveTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service)).Dispose(stopped);
-                stopped.WaitOne();
-            }
             service.StopService();
             foreach (Process p in EmailDelegates())
             {

@@ -257,13 +257,17 @@ namespace DelegateController
             {
                 GetAgentConfiguration();
 
+                // A delegate that the agent configuration disables is not started.
+                if (!EmailDelegateEnabled) return;
+
                 var objCommand = new FileInfo(EmailDelegateCommand);
                 if (objCommand.Exists)
                 {
                     // Each prefix is joined to its value with no space. For example, "-h " +
                     // "mail01" and "-p " + "25" with parameters "-v" give "-h mail01 -p 25 -v".
                     // Null fields add nothing.
-                    Process.Start(EmailDelegateCommand, EmailDelegateHostNamePrefix + EmailDelegateHostName + " " + EmailDelegatePortPrefix + EmailDelegatePort + " " + EmailDelegateParameters);
+                    // The delegate runs on by itself; only the handle to it is released.
+                    Process.Start(EmailDelegateCommand, EmailDelegateHostNamePrefix + EmailDelegateHostName + " " + EmailDelegatePortPrefix + EmailDelegatePort + " " + EmailDelegateParameters)?.Dispose();
                 }
                 else if (EventLogFlag)
                 {
@@ -329,6 +333,12 @@ namespace DelegateController
 
         protected override void OnStop()
         {
+            // The watchdog stops first, and a tick that is running is waited for, so no tick
+            // starts the delegate again after it is killed.
+            using (var watchdogStopped = new ManualResetEvent(false))
+            {
+                if (IsAliveTimer != null && IsAliveTimer.Dispose(watchdogStopped)) watchdogStopped.WaitOne();
+            }
             StopEmailDelegate();
             fswAgentConfigWatcher.EnableRaisingEvents = false;
         }
