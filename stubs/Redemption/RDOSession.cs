@@ -62,6 +62,11 @@ namespace Redemption
             LoggedOn = true;
         }
 
+        public void Logoff()
+        {
+            LoggedOn = false;
+        }
+
         public RDOFolder GetDefaultFolder(rdoDefaultFolders inFolder)
         {
             return new RDOFolder(this, DefaultFolderPath(inFolder));

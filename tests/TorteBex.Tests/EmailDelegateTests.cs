@@ -52,6 +52,16 @@ namespace TorteBex.Tests
         }
 
         [Fact]
+        public void ARoundTripTestRunsAgainWhileItsResultWaitsToBeCollected()
+        {
+            TestClient.SendUntil(Port, TestClient.TestRequest("UC", 2, "email_roundtrip(\"probe@example.com\",\"Uncollected\",1)"), a => true);
+            Thread.Sleep(7000);
+
+            string[] sent = Directory.GetFiles(Path.Combine("TestMailStore", "Sent Items"));
+            Assert.True(sent.Count(f => File.ReadAllText(f).Contains("Subject: Uncollected")) >= 2);
+        }
+
+        [Fact]
         public void FolderCountIsTheNumberOfMessagesInTheFolderEachCycle()
         {
             for (int i = 0; i < 3; i++)
@@ -90,8 +100,11 @@ namespace TorteBex.Tests
         {
             EmailDelegate.EmailDelegate app = new EmailDelegate.EmailDelegate();
             app.Host = new ServerParams { ipAddress = IPAddress.Loopback, port = Port + 1 };
-            Thread main = new Thread(() => { app.Start(); System.Windows.Forms.Application.Run(); });
+            ManualResetEvent running = new ManualResetEvent(false);
+            Thread main = new Thread(() => { app.Start(); System.Windows.Forms.Application.Idle += (s, e) => running.Set(); System.Windows.Forms.Application.Run(); });
             main.Start();
+            // Sent once the message loop runs, as Main starts it right after Start.
+            Assert.True(running.WaitOne(TimeSpan.FromSeconds(10)));
 
             TestClient.SendUntil(Port + 1, "shutdown", a => true);
 

@@ -12,6 +12,7 @@ namespace TorteBex.Tests
             Logger log = Logger.Instance;
             log.InitializeLogOutput("File", 1);
             long maxLogSize = log.MaxLogSize;
+            LOG_LEVEL configuredLevel = log.ConfiguredLevel;
             log.MaxLogSize = 0;
             try
             {
@@ -19,15 +20,23 @@ namespace TorteBex.Tests
                 {
                     log.WriteLine("Roll-over line " + i);
                 }
+                log.ConfiguredLevel = LOG_LEVEL.INFO;
+                log.WriteLine(LOG_LEVEL.FATAL, "Fatal line");
+                log.WriteLine(LOG_LEVEL.DEBUG, "Debug line");
             }
             finally
             {
                 log.MaxLogSize = maxLogSize;
+                log.ConfiguredLevel = configuredLevel;
             }
+            log.WriteLine("Levels written");
 
             Assert.Equal(Path.GetFullPath("testlogs"), Path.GetDirectoryName(Path.GetFullPath(log.LogPath)));
             Assert.Equal(3, Directory.GetFiles("testlogs", "*EmailDelegate*.log").Length);
-            Assert.Matches(@"^\S+ \| \S+ \| Roll-over line 5", File.ReadAllText(log.LogPath));
+            string text = File.ReadAllText(log.LogPath);
+            Assert.Matches(@"^\S+ \| \S+ \| Roll-over line 5", text);
+            Assert.Contains("Fatal line", text);
+            Assert.DoesNotContain("Debug line", text);
         }
     }
 }

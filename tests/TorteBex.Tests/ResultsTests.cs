@@ -66,6 +66,18 @@ namespace TorteBex.Tests
         }
 
         [Fact]
+        public void StepsSharingAStepIdAreToldApartByTheirNumber()
+        {
+            string xml = System.Text.Encoding.UTF8.GetString(System.Convert.FromBase64String(TestClient.TestRequest("SN", 30, Step, Step).Split(TestClient.US)[0]));
+            Receive(Text.Encoding.base64Encode(xml.Replace("stepId=\"S2\"", "stepId=\"S1\"")) + TestClient.US + "30" + TestClient.US + "SN");
+
+            Results.UpdateEmailRoundTrip("SN", "S1", "1", "201", "1", "202", "10", "203", "2", "204", "0", "1000", 1001);
+            Results.UpdateEmailRoundTrip("SN", "S1", "2", "201", "1", "202", "10", "203", "2", "204", "0", "1000", 1002);
+
+            Assert.Equal("1002", Results.Instance.CurrentTestResults["SN:1000"].completedTime);
+        }
+
+        [Fact]
         public void SerializeResultsSendsOnlyCompletedResultsOnce()
         {
             Receive(TestClient.TestRequest("SR", 30, Step, Step) + TestClient.RS + Count);

@@ -94,10 +94,12 @@ namespace TorteBex.Data
                     {
                         foreach (EmailTestResponseEmailStep s in Instance.CurrentTestResults[inTestId].EmailStep)
                         {
-                            // The match is by stepId only, and the comparison is against the
-                            // active request's step at the same position. This relies on the
-                            // results holding steps in the same order as the request.
-                            if (Instance.ActiveTestRequests[activeTest].EmailStep[cntr].stepId == inStepId)
+                            // The match needs both stepId and stepNum, as in
+                            // BuildEmptyResulsForTest, and is against the active request's step at
+                            // the same position. This relies on the results holding steps in the
+                            // same order as the request.
+                            if (Instance.ActiveTestRequests[activeTest].EmailStep[cntr].stepId == inStepId
+                               && Instance.ActiveTestRequests[activeTest].EmailStep[cntr].stepNum == inStepNum)
                             {
                                 ndx = cntr;
                                 break;
@@ -179,8 +181,8 @@ namespace TorteBex.Data
                     // Here the match needs both stepId and stepNum. If none matches, ndx stays -1.
                     ndx = k;
                 }
-                // Every step's item array is sized from the item count of step 0.
-                i4 = Instance.ActiveTestRequests[ActiveTestId].EmailStep[0].EmailStepItem.GetUpperBound(0) + 1;
+                // Each step's item array is sized from that step's item count.
+                i4 = Instance.ActiveTestRequests[ActiveTestId].EmailStep[k].EmailStepItem.GetUpperBound(0) + 1;
                 d.EmailStep[k].EmailStepItem = new EmailTestResponseEmailStepEmailStepItem[i4];
                 for (int j = 0; j < i4; j++)
                 {
@@ -266,12 +268,14 @@ namespace TorteBex.Data
 
             try
             {
-                ndx = GetStepResultsIndex(t, inStepId, inStepNum);
-
-                
-                if (ndx >= 0)
+                // The step is looked up, and its test's results made, under the locks that
+                // SerializeResults and UpdateActiveTestRequests take.
+                lock (Instance.CurrentTestResults)
+                lock (Instance.ActiveTestRequests)
                 {
-                    lock (Instance.CurrentTestResults)
+                    ndx = GetStepResultsIndex(t, inStepId, inStepNum);
+
+                    if (ndx >= 0)
                     {
                         // A completion time of zero or below means the step has not been recorded
                         // yet. This is what makes the first report win over duplicates.
@@ -289,7 +293,6 @@ namespace TorteBex.Data
                             CompleteTest(t, act);
                         }
                     }
-
                 }
             }
             catch (Exception e)

@@ -278,8 +278,8 @@ namespace TorteBex.EmailDelegate
                                 break;
                             case "-WRITELOGTO=":
                                 // Any value after "-WRITELOGTO=" selects "File". GetConfiguration
-                                // assigns WriteLogTo from the config file during Initialize, so
-                                // this value is replaced when that setting is read.
+                                // reads the config file's WriteLogTo setting only when no option
+                                // has set it.
                                 app.WriteLogTo = "File";
                                 break;
                         }
@@ -977,8 +977,9 @@ namespace TorteBex.EmailDelegate
                     if (Results.Instance.ActiveTestRequests[state.TestId].EmailStep[stepCounter].emailStepTimerDelegate == null)
                         Results.Instance.ActiveTestRequests[state.TestId].EmailStep[stepCounter].emailStepTimerDelegate = new TimerCallback(EmailStepDelayTimerTick);
 
-                    // The previous step timer reference is dropped here, before a new one is
-                    // created for this cycle.
+                    // The previous cycle's step timer is disposed and dropped here, before a new
+                    // one is created for this cycle.
+                    Results.Instance.ActiveTestRequests[state.TestId].EmailStep[stepCounter].stepTimeout?.Dispose();
                     Results.Instance.ActiveTestRequests[state.TestId].EmailStep[stepCounter].stepTimeout = null;
                     
                     // Ticks always pass the current time, so this branch is the one taken from the
@@ -1068,12 +1069,14 @@ namespace TorteBex.EmailDelegate
         /// <summary>
         /// Result keys must be "testId:responseTag"; a key without ':' makes Substring throw. All
         /// callers shown pass IsTestDelay true and inStepIndex -1, so the step-specific branch is
-        /// not reached from this file.
+        /// not reached from this file. An inTestId that names no active test, such as an
+        /// attribute command's text, changes nothing.
         /// </summary>
         private void HandleEmailStepTimeout(string inTestId, int inStepIndex, double inCompletedTime, bool IsTestDelay, object stateInfo)
         {
-            // With no results at all, every step and the test go back to NEW. If results exist but
-            // none match inTestId, no state is reset here.
+            // When no open result of this test is closed here, every step and the test go back to
+            // NEW, whatever other results are held.
+            bool resultHandled = false;
             if (TorteBex.Data.Results.Instance.CurrentTestResults.Count > 0)
             {
                 foreach (string thisResult in TorteBex.Data.Results.Instance.CurrentTestResults.Keys)
@@ -1122,16 +1125,18 @@ namespace TorteBex.EmailDelegate
                                 // Rounded up to whole seconds, e.g. 1000.2 becomes "1001".
                                 TorteBex.Data.Results.Instance.CurrentTestResults[thisResult].completedTime = Math.Ceiling(inCompletedTime).ToString();
                                 TorteBex.Data.Results.Instance.ActiveTestRequests[inTestId].EmailTest[0].State = Data.Request.STATE.NEW;
+                                resultHandled = true;
                             }
                         }
                         else //this is a "step specific" error timeout
                         {
                             TorteBex.Data.Results.Instance.ActiveTestRequests[inTestId].EmailStep[inStepIndex].State = Data.Request.STATE.ERROR;
+                            resultHandled = true;
                         }
                     }
                 }
             }
-            else
+            if (!resultHandled && TorteBex.Data.Results.Instance.ActiveTestRequests.ContainsKey(inTestId))
             {
                 //CASE: Timeout and the Outlook Agent never did respond for the step...
                 //Update the ActiveTestRequests to state = NEW so a rerun will occur...
@@ -1211,7 +1216,7 @@ namespace TorteBex.EmailDelegate
                 AttachmentFile = ConfigurationManager.AppSettings.Get("AttachmentFile");
                 KeepSentMail = Int32.Parse(ConfigurationManager.AppSettings.Get("KeepSentMail"));
                 KeepDeletedMail = Int32.Parse(ConfigurationManager.AppSettings.Get("KeepDeletedMail"));
-                WriteLogTo = ConfigurationManager.AppSettings.Get("WriteLogTo");
+                WriteLogTo = WriteLogTo ?? ConfigurationManager.AppSettings.Get("WriteLogTo");
                 // Read last, so a bad value in any earlier numeric setting leaves MaxLogSize at 0.
                 MaxLogSize = long.Parse(ConfigurationManager.AppSettings.Get("MaxLogSize"));
             }

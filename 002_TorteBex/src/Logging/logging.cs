@@ -11,11 +11,11 @@ using System.Reflection;
 namespace TorteBex.Logging
 {
     /// <summary>
-    /// A message is written only when its level value is at least ConfiguredLevel. With
-    /// ConfiguredLevel = INFO (2), INFO, DEBUG (3) and ERROR (6) pass, while WARNING (1) and FATAL
-    /// (0) are skipped.
+    /// A message is written only when its level value is at least ConfiguredLevel. The values
+    /// rise with severity, so with ConfiguredLevel = INFO (1), INFO, WARNING, ERROR and FATAL
+    /// pass, while DEBUG (0) is skipped.
     /// </summary>
-    public enum LOG_LEVEL { DEBUG = 3, INFO = 2, WARNING = 1, FATAL = 0, ERROR = 6 }
+    public enum LOG_LEVEL { DEBUG = 0, INFO = 1, WARNING = 2, ERROR = 3, FATAL = 4 }
     public enum OUTPUT_TYPE { BOGUS = 0, CONSOLE = 1, DEBUG = 2, TRACE = 3, FILE = 4, EVENTLOG = 5 }
 
     /// <summary>

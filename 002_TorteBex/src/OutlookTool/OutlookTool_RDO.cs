@@ -35,10 +35,10 @@ namespace TorteBex.OutlookTool
 		private bool EventHandlerCreated;
 
 		/// <summary>
-		/// Set while AnalyzeInbox runs, so a timer tick or new-mail event that arrives during a
-		/// pass does not start a second scan.
+		/// 1 while AnalyzeInbox runs, so a timer tick or new-mail event that arrives during a
+		/// pass does not start a second scan. It is taken with Interlocked in one step.
 		/// </summary>
-		private bool CurrentlyAnalyzing;
+		private int CurrentlyAnalyzing;
 		int AnalyzeInterval;
 
 		public double LastAnalyzeTime
@@ -74,7 +74,7 @@ namespace TorteBex.OutlookTool
 		{
 			log.InitializeLogOutput(inWriteLogTo, inMaxLogSize);
 
-			CurrentlyAnalyzing = false;
+			CurrentlyAnalyzing = 0;
 
 			KeepSentMail = inKeepSentMail;
 			KeepDeletedMail = inKeepDeletedMail;
@@ -300,8 +300,8 @@ namespace TorteBex.OutlookTool
 						}
 
 						// Keyed by the final subject, including the create time, which is what
-						// AnalyzeInbox looks up on return.
-						this.SentTestMessages.Add(MailMessage.Subject, MailMessage.Body);
+						// AnalyzeInbox looks up on return; one entry serves every recipient.
+						this.SentTestMessages[MailMessage.Subject] = MailMessage.Body;
 					}
 				}
 			}
@@ -310,6 +310,8 @@ namespace TorteBex.OutlookTool
 				System.Diagnostics.StackTrace st = new System.Diagnostics.StackTrace(true);
 				System.Diagnostics.StackFrame sf = st.GetFrame(1);
 				OutlookTool_RDO.log.WriteLine("Error in " + sf.GetMethod().Name + "(" + sf.GetFileName() + " - Line#" + sf.GetFileLineNumber() + "): " + e.Message + "\r\n");
+				// SendReceiveMessages reports the failure in place of a send time.
+				throw;
 			}
 		}
 
@@ -328,7 +330,8 @@ namespace TorteBex.OutlookTool
 					{
 						if (SentMailFolder.Items != null)
 						{
-							foreach (Redemption.RDOMail item in SentMailFolder.Items)
+							// A copy is walked, as deleting changes the folder's items.
+							foreach (Redemption.RDOMail item in SentMailFolder.Items.Cast<Redemption.RDOMail>().ToList())
 							{
 								TimeSpan SentMessageAge = Now - item.ReceivedTime;
 
@@ -347,7 +350,7 @@ namespace TorteBex.OutlookTool
 					{
 						if (ItemsFolder.Items != null)
 						{
-							foreach (Redemption.RDOMail item in ItemsFolder.Items)
+							foreach (Redemption.RDOMail item in ItemsFolder.Items.Cast<Redemption.RDOMail>().ToList())
 							{
 								// Deleted Items holds the test messages that AnalyzeInbox
 								// soft-deleted. They are purged once older than KeepDeletedMail
@@ -657,11 +660,12 @@ namespace TorteBex.OutlookTool
 
 			DateTime Now = DateTime.Now;
 
+            bool analyzing = false;
             try
             {             
-                if (!CurrentlyAnalyzing)
+                if (Interlocked.CompareExchange(ref CurrentlyAnalyzing, 1, 0) == 0)
                 {
-                    CurrentlyAnalyzing = true;
+                    analyzing = true;
 
                     if (OpenMailClient_ExistingOrStart())
                     {
@@ -676,9 +680,9 @@ namespace TorteBex.OutlookTool
                         }
 
 
-                        // Redemption item collections are 1-based, so the index runs from 1 to
-                        // Count.
-                        for (int i = 1; i <= rdoFolder.Items.Count; i++)
+                        // Redemption item collections are 1-based, so the index runs from Count
+                        // down to 1; a message deleted below shifts only those already seen.
+                        for (int i = rdoFolder.Items.Count; i >= 1; i--)
                         {
                             Redemption.RDOMail rdoMail = rdoFolder.Items[i];
 
@@ -817,12 +821,17 @@ namespace TorteBex.OutlookTool
             }
             finally
             {
-                CurrentlyAnalyzing = false;
+                // Only the pass that took the flag gives it back.
+                if (analyzing) CurrentlyAnalyzing = 0;
             }
         }
 
 		public override void CloseAndCleanup()
 		{
+			// The periodic check stops and the session logs off before the wrappers are let go.
+			if (PeriodicCheck != null) PeriodicCheck.Dispose();
+			if (rdoSession != null) rdoSession.Logoff();
+
 			// Forces collection and finalisation so that released Redemption COM wrappers are let
 			// go before shutdown.
 			GC.Collect();
