@@ -27,10 +27,6 @@ namespace Redemption
 
     public delegate void RDOSessionEvents_OnNewMailEventHandler(string EntryID);
 
-    public class MAPIUtils
-    {
-    }
-
     public class RDOSession
     {
         private string storePath;

@@ -132,8 +132,6 @@ namespace TorteBex.OutlookTool
 
 	    public void PeriodicCheck_Elapsed(Object inCommand)
 	    {
-	        var inCommand2 = (Command)inCommand;
-
 	        var now = Encoding.ConvertToUnixTimestamp(DateTime.UtcNow);
 	        // Both sides are in seconds, so a tick only triggers cleanup and analysis once
 	        // AnalyzeInterval seconds have passed since LastAnalyzeTime.
@@ -185,8 +183,6 @@ namespace TorteBex.OutlookTool
                                           int inAttachments,
                                           string inFilename)
 		{
-			DateTime Start = DateTime.UtcNow;
-
 			string returnValue = "";
 
 			try
@@ -261,8 +257,6 @@ namespace TorteBex.OutlookTool
 						foreach (String filepath in this.AttachedFiles)
 						{
 							MailMessage.Attachments.Add(filepath, Redemption.rdoAttachType.olByValue, 1, "My Attachment");
-
-							int MessageSize = MailMessage.Attachments[1].Size;
 						}
 					}
 
@@ -620,19 +614,13 @@ namespace TorteBex.OutlookTool
 
 			string returnvalue = "-1";
 
-			System.Collections.ArrayList regexSplits = new System.Collections.ArrayList();
 			string[] results = RegExParser.Split(inHopHeader);
-
-			foreach (string item in results)
-			{
-				regexSplits.Add(item);
-			}
 
 			if (results.GetUpperBound(0) >= 0)
 			{
 				// Returns the number of pieces as text. "-1" is only kept if Split yields no array
 				// elements.
-				returnvalue = ((int)(results.GetUpperBound(0) + 1)).ToString();
+				returnvalue = (results.GetUpperBound(0) + 1).ToString();
 			}
 
 			return returnvalue;
@@ -656,8 +644,6 @@ namespace TorteBex.OutlookTool
 
 		public override void AnalyzeInbox(Command inCommand)
 		{
-			DateTime Start = DateTime.UtcNow;
-
 			DateTime Now = DateTime.Now;
 
             bool analyzing = false;
@@ -694,14 +680,7 @@ namespace TorteBex.OutlookTool
 
                                 foreach (Redemption.RDORecipient Recipient in rdoMail.Recipients)
                                 {
-                                    string messageId = "";
-
-                                    /*Getting message id*/
-                                    messageId = GetMessageId(rdoMail);
-
-                                    messageId = rdoMail.Subject.Substring(4);
-
-                                    Redemption.MAPIUtils rdoMAPIUtils = new Redemption.MAPIUtils();
+                                    string messageId = rdoMail.Subject.Substring(4);
 
                                     if (this.SentTestMessages != null)
                                     {
@@ -722,22 +701,21 @@ namespace TorteBex.OutlookTool
 
                                             char[] splitter = { ':', '|' };
 
-                                            // Positions 0 to 7 follow SUBJECT_LOCATION. A body
-                                            // with fewer than eight pieces throws here, and the
-                                            // outer catch ends the whole pass.
+                                            // A body with fewer than eight pieces throws here, and
+                                            // the outer catch ends the whole pass.
                                             string[] keyArray = messageBody.Split(splitter);
 
                                             double TimeNow = Encoding.ConvertToUnixTimestamp(DateTime.UtcNow);
 
-                                            string requestId = keyArray[0];
-                                            string key = keyArray[1];
-                                            string strTimeStep = keyArray[2];
-                                            string strSent = keyArray[3];
-                                            string strSizeKey = keyArray[4];
-                                            string strReceived = keyArray[5];
-                                            string strStatus = keyArray[6];
-                                            string mailSize = "0";
-                                            string testStartTime = keyArray[7];
+                                            string requestId = keyArray[(int)SUBJECT_LOCATION.TEST_ID];
+                                            string strStepId = keyArray[(int)SUBJECT_LOCATION.STEP_ID];
+                                            string strStepNum = keyArray[(int)SUBJECT_LOCATION.STEP_NUM];
+                                            string strTimeKey = keyArray[(int)SUBJECT_LOCATION.TIME_KEY];
+                                            string strSizeKey = keyArray[(int)SUBJECT_LOCATION.SIZE_KEY];
+                                            string strHopCountKey = keyArray[(int)SUBJECT_LOCATION.HOPCOUNT_KEY];
+                                            string strStatusKey = keyArray[(int)SUBJECT_LOCATION.STATUS_KEY];
+                                            string strStatus = ((int)Results.ROUNDTRIPSTATUS.COMPLETE).ToString();
+                                            string testStartTime = keyArray[(int)SUBJECT_LOCATION.TEST_START_TIME];
                                             string messagehops = GetMessageHopCount(rdoMail);
                                             string strDiff = (DateTimeEmailReceived - NewMailCreatedDateTime).TotalSeconds.ToString();
                                             string strSize;
@@ -788,7 +766,7 @@ namespace TorteBex.OutlookTool
                                             */
                                             if ((TorteBex.Data.Results.Instance.ActiveTestRequests.ContainsKey(requestId)) && (emailRoundtripTime <= Double.Parse(TorteBex.Data.Results.Instance.ActiveTestRequests[requestId].EmailTest[0].delay)))
                                             {
-                                                Results.UpdateEmailRoundTrip(requestId, key, strTimeStep, strSent, strDiff, strSizeKey, strSize, strReceived, messagehops, strStatus, mailSize, testStartTime, Encoding.ConvertToUnixTimestamp(DateTimeEmailReceived));
+                                                Results.UpdateEmailRoundTrip(requestId, strStepId, strStepNum, strTimeKey, strDiff, strSizeKey, strSize, strHopCountKey, messagehops, strStatusKey, strStatus, testStartTime, Encoding.ConvertToUnixTimestamp(DateTimeEmailReceived));
                                             }
                                             /*
                                              * old entry. remove it
