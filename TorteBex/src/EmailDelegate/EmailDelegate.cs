@@ -98,28 +98,28 @@ namespace TorteBex.EmailDelegate
             /// </summary>
             public readonly string StepNum;
             /// <summary>
-            /// The time token value of this step -- in the case of a timeout. it will be set as -1
+            /// The id of this step's time item -- copied from original test request element
             /// </summary>
-            public readonly string Time;
+            public readonly string TimeKey;
             /// <summary>
-            /// The size token value of this step -- in the case of a timeout. it will be set as 0
+            /// The id of this step's size item -- copied from original test request element
             /// </summary>
-            public readonly string Size;
+            public readonly string SizeKey;
             /// <summary>
-            /// The hop count token value of this step -- in the case of a timeout. it will be set as 0
+            /// The id of this step's hop count item -- copied from original test request element
             /// </summary>
-            public readonly string HopCount;
+            public readonly string HopCountKey;
             /// <summary>
-            /// The status token value of this step -- in the case of a timeout. it will be set as 1
+            /// The id of this step's status item -- copied from original test request element
             /// </summary>
-            public readonly string Status;
+            public readonly string StatusKey;
 
             /// <summary>
             /// The last four values come from EmailStepItem[0] to [3] in that order, so each step
             /// must carry at least four items or ExecuteTest throws an IndexOutOfRangeException.
             /// </summary>
             public EmailStepItemState(string command, string testId, int testDelay, double testStartTime, int stepIndex, double stepStartTime, int timeout, string stepId
-                                , string stepNum, string time, string size, string hopCount, string status)
+                                , string stepNum, string timeKey, string sizeKey, string hopCountKey, string statusKey)
             {
                 OriginalCommand = command;
                 TestId = testId;
@@ -130,10 +130,10 @@ namespace TorteBex.EmailDelegate
                 Timeout = timeout;
                 StepId = stepId;
                 StepNum = stepNum;
-                Time = time;
-                Size = size;
-                HopCount = hopCount;
-                Status = status;
+                TimeKey = timeKey;
+                SizeKey = sizeKey;
+                HopCountKey = hopCountKey;
+                StatusKey = statusKey;
             }
         }
 
@@ -325,10 +325,9 @@ namespace TorteBex.EmailDelegate
                     // besides ShutdownReceived.
                     server.CreateNewClientManager(server.listenerSocket.Accept());
                 }
-                catch (ObjectDisposedException ex)
+                catch (ObjectDisposedException)
                 {
                     //catch this exception, the socket is no longer needed
-                    ex.GetHashCode();
                     break;
                 }
 
@@ -438,7 +437,6 @@ namespace TorteBex.EmailDelegate
             // commandList only collects the error text locally; nothing is returned or sent from
             // it.
             ArrayList commandList = new ArrayList();
-            double currTime = Encoding.ConvertToUnixTimestamp(DateTime.UtcNow);
 
             try
             {
@@ -517,8 +515,7 @@ namespace TorteBex.EmailDelegate
 
                     if (Results.Instance.ActiveAttributeRequests[inKey].DelayTimer == null)
                     {
-                        ArrayList parsedCommand = new ArrayList();
-                        parsedCommand = CommandParser.ParseCommand_email_folder_message_count(inKey);
+                        ArrayList parsedCommand = CommandParser.ParseCommand_email_folder_message_count(inKey);
                         // parsedCommand[1] is the folder name. The first tick comes after 200 ms,
                         // then one every timeout × 1000 ms; with the default 30 that is every
                         // 30000 ms.
@@ -700,8 +697,7 @@ namespace TorteBex.EmailDelegate
 
                     if (Results.Instance.ActiveAttributeRequests[inKey].DelayTimer == null)
                     {
-                        ArrayList parsedCommand = new ArrayList();
-                        parsedCommand = CommandParser.ParseCommand_email_custom_subject_filter(inKey);
+                        ArrayList parsedCommand = CommandParser.ParseCommand_email_custom_subject_filter(inKey);
                         // parsedCommand[1] is the folder and parsedCommand[2] the subject filter;
                         // the command must parse into at least three items.
                         Results.Instance.ActiveAttributeRequests[inKey].DelayTimer = new Timer(Results.Instance.ActiveAttributeRequests[inKey].AttributeTimerDelegate
@@ -970,7 +966,7 @@ namespace TorteBex.EmailDelegate
                 Results.Instance.ActiveTestRequests[state.TestId].EmailTest[0].LastRunTime = Encoding.ConvertToUnixTimestamp(DateTime.UtcNow);
                 for (int stepCounter = 0; stepCounter <= Results.Instance.ActiveTestRequests[state.TestId].EmailStep.GetUpperBound(0); stepCounter++)
                 {
-                    double currStepTimout = Encoding.ConvertToUnixTimestamp(DateTime.UtcNow);
+                    double stepStartTime = Encoding.ConvertToUnixTimestamp(DateTime.UtcNow);
                     if (int.TryParse(Results.Instance.ActiveTestRequests[state.TestId].EmailStep[stepCounter].timeout, out stepTimeout) == false)
                     { stepTimeout = 60; } //handle "non-value" timeout
 
@@ -992,7 +988,7 @@ namespace TorteBex.EmailDelegate
                         // order of execution is not enforced.
                         Results.Instance.ActiveTestRequests[state.TestId].EmailStep[stepCounter].stepTimeout = new Timer(Results.Instance.ActiveTestRequests[state.TestId].EmailStep[stepCounter].emailStepTimerDelegate
                             , new EmailStepItemState(Results.Instance.ActiveTestRequests[state.TestId].EmailStep[stepCounter].Command, state.TestId, state.TestDelay
-                            ,state.TestStartTime, stepCounter, currStepTimout, stepTimeout * 1000
+                            ,state.TestStartTime, stepCounter, stepStartTime, stepTimeout * 1000
                             , Results.Instance.ActiveTestRequests[state.TestId].EmailStep[stepCounter].stepId, Results.Instance.ActiveTestRequests[state.TestId].EmailStep[stepCounter].stepNum
                             , Results.Instance.ActiveTestRequests[state.TestId].EmailStep[stepCounter].EmailStepItem[0].stepItemId
                             , Results.Instance.ActiveTestRequests[state.TestId].EmailStep[stepCounter].EmailStepItem[1].stepItemId
@@ -1003,7 +999,7 @@ namespace TorteBex.EmailDelegate
                     {
                         Results.Instance.ActiveTestRequests[state.TestId].EmailStep[stepCounter].stepTimeout = new Timer(Results.Instance.ActiveTestRequests[state.TestId].EmailStep[stepCounter].emailStepTimerDelegate
                             , new EmailStepItemState(Results.Instance.ActiveTestRequests[state.TestId].EmailStep[stepCounter].Command, state.TestId, state.TestDelay
-                            ,Results.Instance.ActiveTestRequests[state.TestId].EmailTest[0].LastRunTime, stepCounter, currStepTimout, stepTimeout * 1000
+                            ,Results.Instance.ActiveTestRequests[state.TestId].EmailTest[0].LastRunTime, stepCounter, stepStartTime, stepTimeout * 1000
                             , Results.Instance.ActiveTestRequests[state.TestId].EmailStep[stepCounter].stepId, Results.Instance.ActiveTestRequests[state.TestId].EmailStep[stepCounter].stepNum
                             , Results.Instance.ActiveTestRequests[state.TestId].EmailStep[stepCounter].EmailStepItem[0].stepItemId
                             , Results.Instance.ActiveTestRequests[state.TestId].EmailStep[stepCounter].EmailStepItem[1].stepItemId
@@ -1048,7 +1044,7 @@ namespace TorteBex.EmailDelegate
                     if ((currTime - Results.Instance.ActiveTestRequests[thisState.TestId].EmailStep[thisState.StepIndex].LastRunTime) <= (thisState.Timeout / 1000))
                     {
                         ExecuteStep_email_roundtrip(new EmailStepItemState(thisState.OriginalCommand, thisState.TestId, thisState.TestDelay, thisState.TestStartTime, thisState.StepIndex, currTime, thisState.Timeout
-                           , thisState.StepId, thisState.StepNum, thisState.Time, thisState.Size, thisState.HopCount, thisState.Status));
+                           , thisState.StepId, thisState.StepNum, thisState.TimeKey, thisState.SizeKey, thisState.HopCountKey, thisState.StatusKey));
                     }
                 }
             }
@@ -1097,8 +1093,8 @@ namespace TorteBex.EmailDelegate
                                     //only force a step timeout on steps not already executed during this test request / cycle
                                     //the timeout is assumed due to not only getting back a bogus response but also a very bogus response (size is still 0).
                                     if (TorteBex.Data.Results.Instance.CurrentTestResults[thisResult].EmailStep[stepCounter].EmailStepItem == null
-                                        || TorteBex.Data.Results.Instance.CurrentTestResults[thisResult].EmailStep[stepCounter].EmailStepItem[3].value == null
-                                        || TorteBex.Data.Results.Instance.CurrentTestResults[thisResult].EmailStep[stepCounter].EmailStepItem[3].value == "-1")
+                                        || TorteBex.Data.Results.Instance.CurrentTestResults[thisResult].EmailStep[stepCounter].EmailStepItem[(int)Results.ROUNDTRIPVALUE.STATUS].value == null
+                                        || TorteBex.Data.Results.Instance.CurrentTestResults[thisResult].EmailStep[stepCounter].EmailStepItem[(int)Results.ROUNDTRIPVALUE.STATUS].value == ((int)Results.ROUNDTRIPSTATUS.IN_PROGRESS).ToString())
                                     {
                                         //record the timeout and move to next result
                                         TorteBex.Data.Results.UpdateEmailRoundTrip(thisTestId,
@@ -1121,7 +1117,7 @@ namespace TorteBex.EmailDelegate
                                 }
 
                                 //mark the test response and its completion time
-                                TorteBex.Data.Results.Instance.CurrentTestResults[thisResult].EmailTest[0].EmailTestItem[3].value = "0";
+                                TorteBex.Data.Results.Instance.CurrentTestResults[thisResult].EmailTest[0].EmailTestItem[(int)Results.ROUNDTRIPVALUE.STATUS].value = "0";
                                 // Rounded up to whole seconds, e.g. 1000.2 becomes "1001".
                                 TorteBex.Data.Results.Instance.CurrentTestResults[thisResult].completedTime = Math.Ceiling(inCompletedTime).ToString();
                                 TorteBex.Data.Results.Instance.ActiveTestRequests[inTestId].EmailTest[0].State = Data.Request.STATE.NEW;
@@ -1157,7 +1153,6 @@ namespace TorteBex.EmailDelegate
         {
             EmailStepItemState thisState = (EmailStepItemState)state;
             ArrayList parsedStepCommand = new ArrayList();
-            double currTime = Encoding.ConvertToUnixTimestamp(DateTime.UtcNow);
 
             try
             {
@@ -1169,7 +1164,7 @@ namespace TorteBex.EmailDelegate
                     // The tag is "TestID:" followed by the test id, step id, step number, the four
                     // item ids and the test start time, joined with ':'. It rides along with the
                     // sent message so replies can be matched to this cycle.
-                    string responseTag = "TestID:" + thisState.TestId + ":" + thisState.StepId + ":" + thisState.StepNum + ":" + thisState.Time + ":" + thisState.Size + ":" + thisState.HopCount + ":" + thisState.Status + ":" + thisState.TestStartTime.ToString();
+                    string responseTag = "TestID:" + thisState.TestId + ":" + thisState.StepId + ":" + thisState.StepNum + ":" + thisState.TimeKey + ":" + thisState.SizeKey + ":" + thisState.HopCountKey + ":" + thisState.StatusKey + ":" + thisState.TestStartTime.ToString();
 
                     //Send the messages and make this response conditional...
                     string to = parsedStepCommand[1].ToString();
