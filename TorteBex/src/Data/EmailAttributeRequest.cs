@@ -32,7 +32,7 @@ namespace TorteBex.Data
         public TimerCallback AttributeTimerDelegate;
         public Timer DelayTimer;
 
-        public EmailAttributeRequest(string inName, string inFolder, string inFilter, string inRegexFilter, int inMaxAge)
+        public EmailAttributeRequest(string inName, string inFolder, string inFilter, string inLabel, int inMaxAge)
         {
             Command = inName;
             Delay = inMaxAge;

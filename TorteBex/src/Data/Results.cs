@@ -152,9 +152,9 @@ namespace TorteBex.Data
             d.EmailTest = new EmailTestResponseEmailTest[1];
             d.EmailTest[0] = new EmailTestResponseEmailTest();
             d.EmailTest[0].testId = ActiveTestId;
-            int i1 = Instance.ActiveTestRequests[ActiveTestId].EmailTest[0].EmailTestItem.GetUpperBound(0) + 1;
-            d.EmailTest[0].EmailTestItem = new EmailTestResponseEmailTestEmailTestItem[i1];
-            for (int i = 0; i < i1; i++)
+            int testItemCount = Instance.ActiveTestRequests[ActiveTestId].EmailTest[0].EmailTestItem.GetUpperBound(0) + 1;
+            d.EmailTest[0].EmailTestItem = new EmailTestResponseEmailTestEmailTestItem[testItemCount];
+            for (int i = 0; i < testItemCount; i++)
             {
                 d.EmailTest[0].EmailTestItem[i] = new EmailTestResponseEmailTestEmailTestItem();
             }
@@ -167,10 +167,10 @@ namespace TorteBex.Data
             d.EmailTest[0].EmailTestItem[3].testItemId = Instance.ActiveTestRequests[ActiveTestId].EmailTest[0].EmailTestItem[3].testItemId;
             d.EmailTest[0].EmailTestItem[3].value = ((int)ROUNDTRIPSTATUS.IN_PROGRESS).ToString();
 
-            int i3 = Instance.ActiveTestRequests[ActiveTestId].EmailStep.GetUpperBound(0) + 1;
-            d.EmailStep = new EmailTestResponseEmailStep[i3];
-            int i4;
-            for (int k = 0; k < i3; k++)
+            int stepCount = Instance.ActiveTestRequests[ActiveTestId].EmailStep.GetUpperBound(0) + 1;
+            d.EmailStep = new EmailTestResponseEmailStep[stepCount];
+            int stepItemCount;
+            for (int k = 0; k < stepCount; k++)
             {
                 d.EmailStep[k] = new EmailTestResponseEmailStep();
                 d.EmailStep[k].stepId = Instance.ActiveTestRequests[ActiveTestId].EmailStep[k].stepId;
@@ -182,9 +182,9 @@ namespace TorteBex.Data
                     ndx = k;
                 }
                 // Each step's item array is sized from that step's item count.
-                i4 = Instance.ActiveTestRequests[ActiveTestId].EmailStep[k].EmailStepItem.GetUpperBound(0) + 1;
-                d.EmailStep[k].EmailStepItem = new EmailTestResponseEmailStepEmailStepItem[i4];
-                for (int j = 0; j < i4; j++)
+                stepItemCount = Instance.ActiveTestRequests[ActiveTestId].EmailStep[k].EmailStepItem.GetUpperBound(0) + 1;
+                d.EmailStep[k].EmailStepItem = new EmailTestResponseEmailStepEmailStepItem[stepItemCount];
+                for (int j = 0; j < stepItemCount; j++)
                 {
                     d.EmailStep[k].EmailStepItem[j] = new EmailTestResponseEmailStepEmailStepItem();
                 }
@@ -364,10 +364,10 @@ namespace TorteBex.Data
                     // assignment is what releases the result.
                     Instance.CurrentTestResults[TestId].completedTime = (Math.Ceiling(test_step_end_time).ToString());
                     
-                    Instance.CurrentTestResults[TestId].EmailTest[0].EmailTestItem[0].value = time.ToString();
-                    Instance.CurrentTestResults[TestId].EmailTest[0].EmailTestItem[1].value = size.ToString();
-                    Instance.CurrentTestResults[TestId].EmailTest[0].EmailTestItem[2].value = hop_count.ToString();
-                    Instance.CurrentTestResults[TestId].EmailTest[0].EmailTestItem[3].value = ((int)ROUNDTRIPSTATUS.COMPLETE).ToString();
+                    Instance.CurrentTestResults[TestId].EmailTest[0].EmailTestItem[(int)ROUNDTRIPVALUE.TIME].value = time.ToString();
+                    Instance.CurrentTestResults[TestId].EmailTest[0].EmailTestItem[(int)ROUNDTRIPVALUE.SIZE].value = size.ToString();
+                    Instance.CurrentTestResults[TestId].EmailTest[0].EmailTestItem[(int)ROUNDTRIPVALUE.HOPCOUNT].value = hop_count.ToString();
+                    Instance.CurrentTestResults[TestId].EmailTest[0].EmailTestItem[(int)ROUNDTRIPVALUE.STATUS].value = ((int)ROUNDTRIPSTATUS.COMPLETE).ToString();
                 }
             }
             catch (Exception e)
@@ -424,14 +424,14 @@ namespace TorteBex.Data
 
                             {
                                 string[] items = command.Split(unit_sep);
-                                string mailbox = items[0];
+                                string commandName = items[0];
                                 string folder = items[1].Replace("\"", "");
-                                // The filter is the next-to-last item and the maximum age is the
+                                // The label is the next-to-last item and the maximum age is the
                                 // last item, whatever the number of items before them.
-                                string filter = items[items.GetUpperBound(0) - 1].Replace("\"", ""); ;
+                                string label = items[items.GetUpperBound(0) - 1].Replace("\"", "");
                                 int max_age = int.Parse(items[items.GetUpperBound(0)]);
 
-                                EmailAttributeRequest er = new EmailAttributeRequest(mailbox, folder, "", filter, max_age);
+                                EmailAttributeRequest er = new EmailAttributeRequest(commandName, folder, "", label, max_age);
 
                                 er.OriginalCommand = command;
 
@@ -441,7 +441,7 @@ namespace TorteBex.Data
                                 }
                                 else
                                 {
-                                    Instance.log.WriteLine("Command Already Exists" + mailbox);
+                                    Instance.log.WriteLine("Command Already Exists" + commandName);
                                 }
                             }
 
@@ -450,28 +450,24 @@ namespace TorteBex.Data
                         case "email_custom_su":
                             {
                                 string[] items = command.Split(unit_sep);
-                                string mailbox = items[0];
+                                string commandName = items[0];
                                 string folder = items[1].Replace("\"", "");
-                                string filter = items[2].Replace("\"", ""); ;
-                                string regex_filter = "";
+                                string filter = items[2].Replace("\"", "");
+                                string label = "";
                                 int max_age = 30;
 
                                 if (filter.Contains("REGEX"))
                                 {
-                                    // The two uses of t cancel out, so the length runs from
-                                    // "REGEX[" through the last "]", inclusive. For example, with
-                                    // "REGEX[" at index 10 and the last "]" at 17, the length is
-                                    // 8.
-                                    int t = "REGEX[]".Length;
-                                    filter = command.Substring(command.IndexOf("REGEX["), command.LastIndexOf("]") - t - command.IndexOf("REGEX[") + t + 1);
+                                    // From "REGEX[" through the last "]", inclusive.
+                                    filter = command.Substring(command.IndexOf("REGEX["), command.LastIndexOf("]") - command.IndexOf("REGEX[") + 1);
                                 }
 
-                                // This overwrites the default regex filter and maximum age, so the
+                                // This overwrites the default label and maximum age, so the
                                 // last two items are always required.
-                                regex_filter = items[items.GetUpperBound(0) - 1].Replace("\"", "");
+                                label = items[items.GetUpperBound(0) - 1].Replace("\"", "");
                                 max_age = int.Parse(items[items.GetUpperBound(0)]);
 
-                                EmailAttributeRequest es = new EmailAttributeRequest(mailbox, folder, filter, regex_filter, max_age);
+                                EmailAttributeRequest es = new EmailAttributeRequest(commandName, folder, filter, label, max_age);
                                 es.OriginalCommand = command;
 
                                 if (!Instance.IncomingAttributeRequests.ContainsKey(command))
@@ -480,7 +476,7 @@ namespace TorteBex.Data
                                 }
                                 else
                                 {
-                                    Instance.log.WriteLine("Command Already Exists" + mailbox);
+                                    Instance.log.WriteLine("Command Already Exists" + commandName);
                                 }
                             }
                             break;
@@ -499,10 +495,8 @@ namespace TorteBex.Data
                                 XmlDocument d = new XmlDocument();
                                 d.LoadXml(xml);
 
-                                EmailTestRequest t = new EmailTestRequest();
-                                XmlSerializer ser = new XmlSerializer(t.GetType());
-                                StringReader t2 = new StringReader(d.OuterXml);
-                                t = (EmailTestRequest)ser.Deserialize(t2);
+                                XmlSerializer ser = new XmlSerializer(typeof(EmailTestRequest));
+                                EmailTestRequest t = (EmailTestRequest)ser.Deserialize(new StringReader(d.OuterXml));
 
                                 // Every test and step starts as NEW. Whether an already active
                                 // copy is kept is decided in UpdateActiveTestRequests.
@@ -704,7 +698,6 @@ namespace TorteBex.Data
                         // later call.
                         if (d.completedTime != null && d.completedTime.Length > 0)
                         {
-                            xmlSerializer = null;
                             sb = new StringBuilder();
                             // sr wraps the same StringBuilder the writer fills, so sr.ToString()
                             // reads the serialized XML.
