@@ -6,7 +6,6 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Xml.XPath;
 using TorteBex.Logging;
-using StringCollection = System.Collections.Specialized.StringCollection;
 using System.Management;
 using System.Xml;
 
