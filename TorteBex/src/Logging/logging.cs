@@ -175,11 +175,9 @@ namespace TorteBex.Logging
 
                     case "FILE":
                     {
-                        string  module_name;    // current module name
                         string  logFilePath;
                         bool    logFileIsValid;    // whether the logFilePath is valid or not
 
-                        module_name = Assembly.GetExecutingAssembly().GetModules()[0].Name;
                         logFilePath = Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName;
                         logFilePath = Path.GetDirectoryName(logFilePath);
                         logFileIsValid = false;
