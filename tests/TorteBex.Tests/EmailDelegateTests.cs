@@ -52,13 +52,12 @@ namespace TorteBex.Tests
         }
 
         [Fact]
-        public void ARoundTripTestRunsAgainWhileItsResultWaitsToBeCollected()
+        public void ARoundTripResultLeftUncollectedForSeveralDelaysIsCarriedWhenCollected()
         {
             TestClient.SendUntil(Port, TestClient.TestRequest("UC", 2, "email_roundtrip(\"probe@example.com\",\"Uncollected\",1)"), a => true);
             Thread.Sleep(7000);
 
-            string[] sent = Directory.GetFiles(Path.Combine("TestMailStore", "Sent Items"));
-            Assert.True(sent.Count(f => File.ReadAllText(f).Contains("Subject: Uncollected")) >= 2);
+            Assert.Contains("\x001FUC\x001F<EmailTestResponse", TestClient.Send(Port, ""));
         }
 
         [Fact]

@@ -1070,8 +1070,9 @@ namespace TorteBex.EmailDelegate
         /// </summary>
         private void HandleEmailStepTimeout(string inTestId, int inStepIndex, double inCompletedTime, bool IsTestDelay, object stateInfo)
         {
-            // When no open result of this test is closed here, every step and the test go back to
-            // NEW, whatever other results are held.
+            // A held result of this test, open or closed and waiting to be collected, is handled
+            // here; only when none is held do every step and the test go back to NEW, whatever
+            // other tests' results are held.
             bool resultHandled = false;
             if (TorteBex.Data.Results.Instance.CurrentTestResults.Count > 0)
             {
@@ -1082,6 +1083,7 @@ namespace TorteBex.EmailDelegate
 
                     if (inTestId == thisTestId)
                     {
+                        resultHandled = true;
                         if (IsTestDelay == true) //this is a "whole test" error timeout
                         {
                             // Only results not yet closed are processed; a non-null completedTime
@@ -1121,13 +1123,11 @@ namespace TorteBex.EmailDelegate
                                 // Rounded up to whole seconds, e.g. 1000.2 becomes "1001".
                                 TorteBex.Data.Results.Instance.CurrentTestResults[thisResult].completedTime = Math.Ceiling(inCompletedTime).ToString();
                                 TorteBex.Data.Results.Instance.ActiveTestRequests[inTestId].EmailTest[0].State = Data.Request.STATE.NEW;
-                                resultHandled = true;
                             }
                         }
                         else //this is a "step specific" error timeout
                         {
                             TorteBex.Data.Results.Instance.ActiveTestRequests[inTestId].EmailStep[inStepIndex].State = Data.Request.STATE.ERROR;
-                            resultHandled = true;
                         }
                     }
                 }
